@@ -124,7 +124,7 @@ public partial class Player : CharacterBody3D
 				
 				// Smooth FOV transition back to normal
 				var tween = player.CreateTween();
-				tween.TweenProperty(player._camera, "fov", 70.0f, 0.3f);
+				tween.TweenProperty(player._camera, "fov", DefaultFOV, 0.3f);
 			}
 
 			// Handle crouch
