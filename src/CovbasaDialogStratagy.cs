@@ -8,9 +8,9 @@ public class CovbasaDeathStrategy : CovbasaDialogStrategy
     public override void Execute(DialogSystem dialogSystem)
     {
         dialogSystem.Show("Ковбаса прилітає вам у голову. Ви помираєте. Гра завершена.");
-        // Freeing the parent trigger area also frees this dialog node with it, so nothing may run
-        // on dialogSystem after this call.
-        dialogSystem.GetParent<TriggerArea>().QueueFree();
+        // Freeing the level, the dialog's parent, also frees this dialog node with it, so nothing may
+        // run on dialogSystem after this call.
+        dialogSystem.GetParent().QueueFree();
     }
 }
 

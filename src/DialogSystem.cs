@@ -119,7 +119,7 @@ public class DogInviteToDinnerStrategy : IDialogStrategy
             // Chain makes the vertical moves of obidz and sbk start only after all four horizontal
             // slides have finished.
             tween.Chain();
-            tween.Parallel().TweenProperty(obidz, "position:y", -300f, 0.4f)
+            tween.TweenProperty(obidz, "position:y", -300f, 0.4f)
                 .SetEase(Tween.EaseType.InOut)
                 .SetTrans(Tween.TransitionType.Elastic);
             tween.Parallel().TweenProperty(sbk, "position:y", -100f, 0.4f)
@@ -197,7 +197,7 @@ public class DogKickStrategy : IDialogStrategy
                     // The walls return to their starting place only after the dog's flight is
                     // done.
                     tween1.Chain();
-                    tween1.Parallel().TweenProperty(walls, "position:x", walls.Position.X, 0.15f);
+                    tween1.TweenProperty(walls, "position:x", walls.Position.X, 0.15f);
                     tween1.Parallel().TweenProperty(walls, "rotation:x", Mathf.DegToRad(0), 0.25f);
                     tween1.Parallel().TweenProperty(walls, "position:y", 3, 1);
                     // The dog is freed only after the notice has fully faded, so the flight tweens
@@ -206,10 +206,11 @@ public class DogKickStrategy : IDialogStrategy
                     break;
                 case 1:
                     dialogSystem.End();
-                    // This hooks onto the turn-and-slide tween, which may have finished already
-                    // while the choice was pending. In that case the handler is added after the
-                    // signal has fired.
-                    deathTween.Finished += () => dog.QueueFree();
+                    // The dog goes once its turn and slide are over, at once when they already are.
+                    if (deathTween.IsRunning())
+                        deathTween.Finished += () => dog.QueueFree();
+                    else
+                        dog.QueueFree();
                     break;
             }
         }));

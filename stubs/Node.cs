@@ -54,7 +54,6 @@ namespace Godot
         }
 
         public Node GetParent() => parent;
-        public T GetParent<T>() where T : class => (T)(object)parent;
         public T GetChild<T>(int idx) where T : class => (T)(object)children[idx];
         public List<Node> GetChildren() => children.ToList();
 

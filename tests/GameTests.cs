@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using GameModels;
 using Godot;
 using Xunit;
 
@@ -10,6 +11,9 @@ using Xunit;
 /// <summary>Plays the game through the start's own scene and commands.</summary>
 public class GameTests
 {
+    private const string Catch = "Ви зловили ковбасу! Що робити далі?";
+    private const string ThrowAll = "Ви кинули всю ковбасу у собаку";
+    private const string Death = "Ковбаса прилітає вам у голову. Ви помираєте. Гра завершена.";
     private readonly Start game = new();
     private readonly Node level;
 
@@ -165,5 +169,103 @@ public class GameTests
     public void TheRedButtonPrintsItsMessage()
     {
         Assert.Equal("Кнопка натиснута!", Printed("click Кнопка").Split('\n')[0]);
+    }
+
+    [Fact]
+    public void EatingTheCaughtSausageUnlocksTheBreadQuest()
+    {
+        ToQuestion();
+        Assert.Contains("\"Ти попав, лошпєд. *Собака кидає у вас ковбасу*\"", Do("click Під слоном Гільзою"));
+        string screen = Do("click Далі");
+        Assert.Contains(Catch, screen);
+        Assert.DoesNotContain("Kielbasa", screen);
+        screen = Do("click З'їсти ковбасу", "wait 0.5");
+        Assert.Contains("\"Ви з'їли ковбасу.\"", screen);
+        Assert.Contains("Control/Wakeup: \"Розблоковано квест на пошук хлібу\" opacity 1\n", screen);
+        screen = Do("click Далі");
+        Assert.DoesNotContain("DialogSystem", screen);
+        Assert.StartsWith("mouse Captured", screen);
+        Assert.Contains("Control/Wakeup: \"Розблоковано квест на пошук хлібу\" opacity 0\n", Do("wait 2.5"));
+    }
+
+    [Theory]
+    [InlineData(39, Death)]
+    [InlineData(60, Catch)]
+    [InlineData(120, ThrowAll)]
+    public void AThrowLeadsOnByWhatIsLeftOfTheSausage(int percent, string next)
+    {
+        var covbasa = new Covbasa { Percent = percent };
+        Label text = level.GetNode<Label>("DialogSystem/PanelContainer/Label");
+        new CovbasaThrowStrategy(covbasa).Execute(level.GetNode<DialogSystem>("DialogSystem"));
+        Assert.InRange(percent - covbasa.Percent, 10, 19);
+        Assert.Equal($"Ваша ковбаса тепер має {covbasa.Percent}%.", text.Text);
+        Assert.Contains("\"Собака кидає у вас ковбасу.\"", Do("click Далі"));
+        Do("click Далі");
+        Assert.Equal(next, text.Text);
+        Assert.Equal(next == Death, game.Tree.Root.GetChildren().Count == 0);
+        if (next == ThrowAll)
+        {
+            Assert.Equal(85, covbasa.Percent);
+            Assert.Contains(Catch, Do("click Далі"));
+        }
+    }
+
+    [Fact]
+    public void TheDinnerInvitationSlidesTheCardsThenOffersTheSausage()
+    {
+        ToQuestion();
+        Sprite2D obidz = level.GetNode<Sprite2D>("Ace/Obidz"), sbk = level.GetNode<Sprite2D>("Ace/Sbk");
+        Do("click Під псом Патроном");
+        Assert.Contains("Control/ColorRect: color (1, 1, 1, 0.97)", Do("click Далі"));
+        Do("wait 0.6");
+        Assert.Equal(300, obidz.Position.Y);
+        Do("wait 1");
+        Assert.Equal(new Vector2(148, -300), obidz.Position);
+        Assert.Equal(new Vector2(400, -100), sbk.Position);
+        string menu = Do("wait 1.6");
+        Assert.Contains("Ace/Phoenix: at (371.2, 300) opacity 0\n", menu);
+        Assert.Contains("Ace/Dog2: at (427.6, 300) opacity 0\n", menu);
+        Assert.Contains("Table: at (-2, 1, -3)", menu);
+        Assert.Contains("\"Оберіть дію\"", menu);
+        Assert.Contains("button [З'їсти собаку (200ГРН)] opacity 1 disabled", menu);
+        Assert.Equal(menu, Do("click З'їсти собаку (200ГРН)", "click Очікувати, що зробить собака"));
+        string screen = Do("click З'їсти ковбасу");
+        Assert.StartsWith("mouse Captured", screen);
+        Assert.DoesNotContain("DialogSystem", screen);
+        Assert.DoesNotContain("Kielbasa", screen);
+        Assert.Contains("\"Розблоковано квест на пошук хлібу\"", screen);
+    }
+
+    [Fact]
+    public void KickingTheDogThrowsThePlayerAndTheDogThenRemovesIt()
+    {
+        ToQuestion();
+        Node3D dog = level.GetNode<Node3D>("Dog"), walls = level.GetNode<Node3D>("Walls/out");
+        Assert.Contains("Dog/AnimationPlayer: plays Death", Do("click Під ведмедем Міною", "wait 1"));
+        Assert.Equal(new Vector3(3.2f, 0, -0.5f), dog.Position);
+        Assert.Contains("sound: res://explosion.mp3", Printed("click Так", "wait 0.48"));
+        Assert.Equal(9f, Body.Position.X, 0.001f);
+        Assert.Equal(-0.5f, Body.Position.Z, 0.001f);
+        Assert.StartsWith("mouse Captured", Do("wait 1"));
+        Assert.Equal(new Vector3(2, 0, 0), walls.Position);
+        Assert.True(dog.Position.Y > 3);
+        string screen = Do("wait 1.7");
+        Assert.DoesNotContain(dog, level.GetChildren());
+        Assert.Equal(new Vector3(0, 3, 0), walls.Position);
+        Assert.Contains("\"Про вашу присутність відомо та напади почнуться швидше\" opacity 0\n", screen);
+    }
+
+    [Theory]
+    [InlineData("wait 0.1")]
+    [InlineData("wait 1")]
+    public void NotKickingRemovesTheDogOnceItsTurnAndSlideAreOver(string beforeAnswer)
+    {
+        ToQuestion();
+        Node3D dog = level.GetNode<Node3D>("Dog");
+        Assert.StartsWith("mouse Captured", Do("click Під ведмедем Міною", beforeAnswer, "click Ні"));
+        Assert.Equal(beforeAnswer == "wait 0.1", level.GetChildren().Contains(dog));
+        Do("wait 0.5");
+        Assert.DoesNotContain(dog, level.GetChildren());
+        Assert.Equal(new Vector3(3.2f, 0, -0.5f), dog.Position);
     }
 }
