@@ -7,10 +7,10 @@ public class CovbasaDeathStrategy : CovbasaDialogStrategy
 
     public override void Execute(DialogSystem dialogSystem)
     {
-        dialogSystem.Show("Ковбаса прилітає вам у голову. Ви помираєте. Гра завершена.");
-        // Freeing the level, the dialog's parent, also frees this dialog node with it, so nothing may
-        // run on dialogSystem after this call.
-        dialogSystem.GetParent().QueueFree();
+        // The level, the dialog's parent, is freed with this dialog node once the player has read the
+        // message and pressed continue, so nothing may run on dialogSystem after that.
+        dialogSystem.Show("Ковбаса прилітає вам у голову. Ви помираєте. Гра завершена.", () =>
+            dialogSystem.GetParent().QueueFree());
     }
 }
 

@@ -176,7 +176,7 @@ public class DogKickStrategy : IDialogStrategy
                     Node3D walls = dialogSystem.GetNode<Node3D>("../Walls/out");
                     Tween tween = dialogSystem.CreateTween();
                     tween.Parallel().TweenProperty(walls, "position:x", walls.Position.X + 2, 0.3f);
-                    tween.Parallel().TweenProperty(walls, "rotation:x", walls.Rotation.Y-Mathf.DegToRad(135), 0.5f);
+                    tween.Parallel().TweenProperty(walls, "rotation:x", walls.Rotation.X-Mathf.DegToRad(135), 0.5f);
                     tween.Parallel().TweenProperty(walls, "position:y", 0, 1);
                     Node3D characterBody = dialogSystem.GetNode<Node3D>("../CharacterBody");
                     Tween tween1 = dialogSystem.CreateTween();
@@ -270,7 +270,13 @@ public partial class DialogSystem : Control
 		if (currentContinueHandler != null)
 			continueButton.Pressed -= currentContinueHandler;
 
-		currentContinueHandler = onContinue;
+		// The handler detaches itself on its press, so a press while its scene plays can't replay it.
+		currentContinueHandler = () =>
+		{
+			continueButton.Pressed -= currentContinueHandler;
+			currentContinueHandler = null;
+			onContinue();
+		};
 		continueButton.Pressed += currentContinueHandler;
 
 		choicesContainer.Visible = false;

@@ -101,7 +101,8 @@ public partial class Player : CharacterBody3D
 			Vector3 velocity = player.Velocity;
 
 			// Handle sprint
-			if (Input.IsKeyPressed(Key.Shift))	
+			// Crouch wins while Ctrl is held, and sprint starts only once the crouch has ended.
+			if (Input.IsKeyPressed(Key.Shift) && !Input.IsKeyPressed(Key.Ctrl) && !player._isCrouching)	
 			{
 				// Acts only on the change of state, so a tween is not started on every frame the
 				// key is held.
@@ -221,17 +222,18 @@ public partial class Player : CharacterBody3D
 
 			// Lerp-based movement
 			float targetLerpSpeed;
+			float targetSpeed = player._currentSpeed;
 			if (player.IsOnFloor())
 				targetLerpSpeed = 15f;
 			else
 			{
 				targetLerpSpeed = 3f;   
 				// In the air the target speed is capped at MoveSpeed, so a sprint jump does not
-				// keep sprint speed.
-				player._currentSpeed = Mathf.Clamp(player._currentSpeed, 0, MoveSpeed); // Prevent high-speed slide
+				// keep sprint speed; _currentSpeed stays, so a held sprint resumes on landing.
+				targetSpeed = Mathf.Clamp(targetSpeed, 0, MoveSpeed); // Prevent high-speed slide
 			}
 
-			Vector3 targetVelocity = moveDirection * player._currentSpeed;
+			Vector3 targetVelocity = moveDirection * targetSpeed;
 			// At 60 Hz the floor weight is 15/60 = 0.25 of the gap per tick and the air weight is
 			// 3/60 = 0.05.
 			float lerpWeight = (float)(targetLerpSpeed * delta);

@@ -78,6 +78,8 @@ public class GameTests
         Assert.Equal(3.5f, Body.Velocity.Z, 0.01f);
         Assert.Contains("fov 85", Do("hold S+Shift 1"));
         Assert.Equal(7f, Body.Velocity.Z, 0.01f);
+        Do("hold S+Shift+Space 0.1", "hold S+Shift 1");
+        Assert.Equal(7f, Body.Velocity.Z, 0.01f);
         Assert.Contains("fov 75", Do("wait 0.5"));
         Do("hold S+Ctrl 1");
         Assert.Equal(1.5f, Body.Velocity.Z, 0.01f);
@@ -200,9 +202,9 @@ public class GameTests
         Assert.InRange(percent - covbasa.Percent, 10, 19);
         Assert.Equal($"Ваша ковбаса тепер має {covbasa.Percent}%.", text.Text);
         Assert.Contains("\"Собака кидає у вас ковбасу.\"", Do("click Далі"));
-        Do("click Далі");
-        Assert.Equal(next, text.Text);
-        Assert.Equal(next == Death, game.Tree.Root.GetChildren().Count == 0);
+        Assert.Contains(next, Do("click Далі"));
+        if (next == Death)
+            Assert.Contains("the scene is empty", Do("click Далі"));
         if (next == ThrowAll)
         {
             Assert.Equal(85, covbasa.Percent);
@@ -217,7 +219,7 @@ public class GameTests
         Sprite2D obidz = level.GetNode<Sprite2D>("Ace/Obidz"), sbk = level.GetNode<Sprite2D>("Ace/Sbk");
         Do("click Під псом Патроном");
         Assert.Contains("Control/ColorRect: color (1, 1, 1, 0.97)", Do("click Далі"));
-        Do("wait 0.6");
+        Do("wait 0.6", "click Далі");
         Assert.Equal(300, obidz.Position.Y);
         Do("wait 1");
         Assert.Equal(new Vector2(148, -300), obidz.Position);
