@@ -223,7 +223,7 @@ public partial class DialogSystem : Control
 	private Button continueButton;
 	private VBoxContainer choicesContainer;
 	private Action currentContinueHandler;
-	private Label label1;
+	private Label wakeupLabel;
 	private Player player;
 	public override void _Ready()
 	{
@@ -231,7 +231,7 @@ public partial class DialogSystem : Control
 		textLabel = panel.GetNode<Label>("Label");
 		continueButton = GetNode<Button>("Button");
 		choicesContainer = panel.GetNode<VBoxContainer>("ChoicesContainer");
-		label1 = GetNode<Label>("../Control/Wakeup");
+		wakeupLabel = GetNode<Label>("../Control/Wakeup");
 		var playerNode = GetNode<CharacterBody3D>("../CharacterBody");
 		// The pattern check fails when the node lacks the Player script. In that case only a
 		// message is printed and player remains null.
@@ -345,15 +345,15 @@ public partial class DialogSystem : Control
 	// Метод для виведення тимчасового тексту
 	public Tween ShowTemporaryText(string text, float displayDuration = 2.0f, float fadeDuration = 0.5f)
 	{
-		label1.Text = text;
+		wakeupLabel.Text = text;
 
 		// The tween is returned so callers can chain on Finished. The kick scene frees the dog
 		// only after the whole fade-in, hold and fade-out, which lasts 0.5 + 2 + 0.5 = 3 s with
 		// the defaults.
 		Tween tween = CreateTween();
-		tween.TweenProperty(label1, "modulate:a", 1.0, fadeDuration); // Повільна поява
+		tween.TweenProperty(wakeupLabel, "modulate:a", 1.0, fadeDuration); // Повільна поява
 		tween.TweenInterval(displayDuration); // Чекає, поки текст відображається
-		tween.TweenProperty(label1, "modulate:a", 0.0, fadeDuration); // Повільне зникнення
+		tween.TweenProperty(wakeupLabel, "modulate:a", 0.0, fadeDuration); // Повільне зникнення
 		return tween;
 	}
 }

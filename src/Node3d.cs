@@ -2,7 +2,7 @@ using Godot;
 
 public partial class Node3d : Node3D
 {
-    private Label label1;
+    private Label wakeupLabel;
     private Button leaveButton;
     private XRCamera3D camera;
     private Player player;
@@ -13,14 +13,14 @@ public partial class Node3d : Node3D
         // Cache node references
         camera = GetNode<XRCamera3D>("XRCamera3D");
         player = GetNode<Player>("CharacterBody");
-        label1 = GetNode<Label>("Control/Wakeup");
+        wakeupLabel = GetNode<Label>("Control/Wakeup");
 
         // Fade-in intro text
-        label1.Text = "Ви прокидаєтеся у смітнику";
+        wakeupLabel.Text = "Ви прокидаєтеся у смітнику";
         currentTween = CreateTween();
         // The intro label fades to full alpha over 1.5 s; only then is the button looked up and
         // faded in over 0.5 s.
-        GetTween().TweenProperty(label1, "modulate:a", 1, 1.5f).Finished += () =>
+        GetTween().TweenProperty(wakeupLabel, "modulate:a", 1, 1.5f).Finished += () =>
         {
             leaveButton = GetNode<Button>("Control/Leave");
             GetTween().TweenProperty(leaveButton, "modulate:a", 1, 0.5f);
@@ -31,7 +31,7 @@ public partial class Node3d : Node3D
     {
         // Fade out text and button
         var tween = GetTween();
-        tween.TweenProperty(label1, "modulate:a", 0, 0.5f);
+        tween.TweenProperty(wakeupLabel, "modulate:a", 0, 0.5f);
         tween.TweenProperty(leaveButton, "modulate:a", 0, 0.5f);
         tween.Finished += () =>
         {

@@ -4,7 +4,6 @@ public partial class TriggerArea : Area3D
 {
 	bool ignore = false;
 
-	private Label label1;
 	private DialogSystem dialogSystem;
 	private Node3D dog;
 
