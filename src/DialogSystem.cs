@@ -97,10 +97,10 @@ public class DogInviteToDinnerStrategy : IDialogStrategy
             Sprite2D dog = dialogSystem.GetNode<Sprite2D>("../Ace/Dog2");
             Sprite2D obidz = dialogSystem.GetNode<Sprite2D>("../Ace/Obidz");
             Sprite2D sbk = dialogSystem.GetNode<Sprite2D>("../Ace/Sbk");
-            ColorRect ColorRect = dialogSystem.GetNode<ColorRect>("../Control/ColorRect");
-            ColorRect.Color = new Color(1, 1, 1, 1);
+            ColorRect colorRect = dialogSystem.GetNode<ColorRect>("../Control/ColorRect");
+            colorRect.Color = new Color(1, 1, 1, 1);
             Tween colorRectTween = dialogSystem.CreateTween();
-            colorRectTween.TweenProperty(ColorRect, "color:a", 0f, 0.5)
+            colorRectTween.TweenProperty(colorRect, "color:a", 0f, 0.5)
             .SetEase(Tween.EaseType.InOut)
             .SetTrans(Tween.TransitionType.Back);
             Tween tween = dialogSystem.CreateTween();
@@ -129,13 +129,13 @@ public class DogInviteToDinnerStrategy : IDialogStrategy
             // cannot choose while the sprites are still moving.
             tween.Finished += () =>
             {
-                Tween tween = dialogSystem.CreateTween();
-                tween.TweenProperty(dialogSystem.GetNode<Control>("../Ace"), "modulate:a", 0f, 1.5)
+                Tween aceTween = dialogSystem.CreateTween();
+                aceTween.TweenProperty(dialogSystem.GetNode<Control>("../Ace"), "modulate:a", 0f, 1.5)
                     .SetEase(Tween.EaseType.InOut)
                     .SetTrans(Tween.TransitionType.Back);
-                Node3D Table = dialogSystem.GetNode<Node3D>("../Table");
-                Tween tween1 = dialogSystem.CreateTween();
-                tween1.TweenProperty(Table, "position:y", Table.Position.Y + 1, 1);
+                Node3D table = dialogSystem.GetNode<Node3D>("../Table");
+                Tween tableTween = dialogSystem.CreateTween();
+                tableTween.TweenProperty(table, "position:y", table.Position.Y + 1, 1);
         // Option 0 is disabled by blocked, so only choices 1 and 2 can arrive. Choice 2 does
         // nothing and leaves the menu open.
         dialogSystem.Show("Оберіть дію", new string[] { "З'їсти собаку (200ГРН)", "З'їсти ковбасу", "Очікувати, що зробить собака" }, Callable.From<int>((choice) =>
@@ -179,14 +179,14 @@ public class DogKickStrategy : IDialogStrategy
                     tween.Parallel().TweenProperty(walls, "rotation:x", walls.Rotation.X-Mathf.DegToRad(135), 0.5f);
                     tween.Parallel().TweenProperty(walls, "position:y", 0, 1);
                     Node3D characterBody = dialogSystem.GetNode<Node3D>("../CharacterBody");
-                    Tween tween1 = dialogSystem.CreateTween();
-                    tween1.TweenProperty(characterBody, "position", new Vector3(9f, 1f, -0.5f), 0.5f);
-                    tween1.Parallel().TweenProperty(dog, "position", new Vector3(dog.Position.X+2, dog.Position.Y+3, dog.Position.Z), 0.4f);
-                    tween1.Parallel().TweenProperty(dog, "rotation:y", Mathf.DegToRad(90), 1);
+                    Tween flightTween = dialogSystem.CreateTween();
+                    flightTween.TweenProperty(characterBody, "position", new Vector3(9f, 1f, -0.5f), 0.5f);
+                    flightTween.Parallel().TweenProperty(dog, "position", new Vector3(dog.Position.X+2, dog.Position.Y+3, dog.Position.Z), 0.4f);
+                    flightTween.Parallel().TweenProperty(dog, "rotation:y", Mathf.DegToRad(90), 1);
                     // The dog's second flight starts only after the first move, jump and turn have
                     // all finished.
-                    tween1.Chain();
-                    tween1.TweenProperty(dog, "position", new Vector3(dog.Position.X+4, dog.Position.Y+10, dog.Position.Z), 0.8f);
+                    flightTween.Chain();
+                    flightTween.TweenProperty(dog, "position", new Vector3(dog.Position.X+4, dog.Position.Y+10, dog.Position.Z), 0.8f);
                     AudioStreamPlayer audioPlayer = new AudioStreamPlayer();
                     dialogSystem.AddChild(audioPlayer);
                     audioPlayer.Stream = GD.Load<AudioStream>("res://explosion.mp3");
@@ -196,10 +196,10 @@ public class DogKickStrategy : IDialogStrategy
                     audioPlayer.Finished += () => audioPlayer.QueueFree();
                     // The walls return to their starting place only after the dog's flight is
                     // done.
-                    tween1.Chain();
-                    tween1.TweenProperty(walls, "position:x", walls.Position.X, 0.15f);
-                    tween1.Parallel().TweenProperty(walls, "rotation:x", Mathf.DegToRad(0), 0.25f);
-                    tween1.Parallel().TweenProperty(walls, "position:y", 3, 1);
+                    flightTween.Chain();
+                    flightTween.TweenProperty(walls, "position:x", walls.Position.X, 0.15f);
+                    flightTween.Parallel().TweenProperty(walls, "rotation:x", Mathf.DegToRad(0), 0.25f);
+                    flightTween.Parallel().TweenProperty(walls, "position:y", 3, 1);
                     // The dog is freed only after the notice has fully faded, so the flight tweens
                     // have already finished by then.
                     dialogSystem.ShowTemporaryText("Про вашу присутність відомо та напади почнуться швидше", 2.0f, 0.5f).Finished += () => dog.QueueFree();
