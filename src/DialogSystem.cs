@@ -164,7 +164,7 @@ public class DogKickStrategy : IDialogStrategy
         // The turn and slide start together with the Death animation, before the player answers.
         deathTween.Parallel().TweenProperty(dog, "rotation:y", dog.Rotation.Y-Mathf.DegToRad(90), 0.3f);
         deathTween.Parallel().TweenProperty(dog, "position:x", dog.Position.X+1.2f, 0.5f);
-        dog.GetNode<AnimationPlayer>("AnimationPlayer").Play("Death");;
+        dog.GetNode<AnimationPlayer>("AnimationPlayer").Play("Death");
         dialogSystem.Show("Копнути собаку?", new string[] { "Так", "Ні" }, Callable.From<int>((choice) =>
         {
             switch (choice)

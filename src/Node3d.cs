@@ -42,8 +42,8 @@ public partial class Node3d : Node3D
             {
                 // Reparent and reset camera
                 camera.Reparent(player.GetNode<Node3D>("CameraYaw/CameraPitch"));
-                camera.Position = Godot.Vector3.Zero;
-                camera.Rotation = Godot.Vector3.Zero;
+                camera.Position = Vector3.Zero;
+                camera.Rotation = Vector3.Zero;
                 var fadeInTween = GetTween();
                 fadeInTween.TweenProperty(fadeRect, "color:a", 0f, 0.5f);
                 // The button is freed while the screen is fully black.
